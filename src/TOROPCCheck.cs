@@ -63,11 +63,13 @@ class TOROPCCheck
 
         int mark = 0, single = 0;
         string pmName = null, lookupError = null;
+        // Setting VALNETRA_PC_CHECK_PASSMARK_URL points the benchmark lookups at another address.
+        string passMarkUrl = Environment.GetEnvironmentVariable("VALNETRA_PC_CHECK_PASSMARK_URL") ?? "https://www.cpubenchmark.net";
         try
         {
             // When ajax is true, Get adds the XMLHttpRequest header and a Referer to this request.
             // The cpu.php page request sends neither.
-            string suggest = Get("https://www.cpubenchmark.net/autocomplete/cpu/?query=" + Uri.EscapeDataString(cpuSearch), true);
+            string suggest = Get(passMarkUrl + "/autocomplete/cpu/?query=" + Uri.EscapeDataString(cpuSearch), true);
             string id = null;
             foreach (Match m in Regex.Matches(suggest, "\"value\"\\s*:\\s*\"([^\"]+)\"\\s*,\\s*\"data\"\\s*:\\s*\"(\\d+)\""))
             {
@@ -85,7 +87,7 @@ class TOROPCCheck
             // manual comparison link is shown.
             if (id == null) throw new Exception("PassMark has no exact match for '" + cpuSearch + "'");
 
-            string page = Get("https://www.cpubenchmark.net/cpu.php?cpu=" + Uri.EscapeDataString(pmName) + "&id=" + id, false);
+            string page = Get(passMarkUrl + "/cpu.php?cpu=" + Uri.EscapeDataString(pmName) + "&id=" + id, false);
             // The pattern depends on the page's exact markup, with the multithread rating first
             // and then the single-thread rating. If the layout changes, there is no match and the
             // processor reads as unknown.
@@ -148,8 +150,8 @@ class TOROPCCheck
 
         long maxBytes = arrays.Sum(a => Num(a, "MaxCapacityEx"));
         if (maxBytes == 0) maxBytes = arrays.Sum(a => Num(a, "MaxCapacity"));
-        // MaxCapacityEx is in bytes and MaxCapacity is in kilobytes, so dividing by 1048576 is
-        // right only for the fallback. For example, 33554432 KB gives 32 GB.
+        // MaxCapacityEx and MaxCapacity are both in kilobytes, so dividing by 1048576 gives GB.
+        // For example, 33554432 KB gives 32 GB.
         long maxGB = (long)Math.Round(maxBytes / 1048576.0);
 
         string bd = string.Join(" + ", sticks.Select(s => Math.Round(Num(s, "Capacity") / 1.073741824e9) + " GB"));
