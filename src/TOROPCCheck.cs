@@ -132,29 +132,29 @@ class TOROPCCheck
         int speed = 0;
         if (sticks.Count > 0)
         {
-            var s0 = sticks[0];
-            var t = new Dictionary<long, string> { { 18, "DDR" }, { 19, "DDR2" }, { 24, "DDR3" }, { 26, "DDR4" }, { 27, "LPDDR" }, { 28, "LPDDR2" }, { 29, "LPDDR3" }, { 30, "LPDDR4" }, { 34, "DDR5" }, { 35, "LPDDR5" } };
-            var t2 = new Dictionary<long, string> { { 20, "DDR" }, { 21, "DDR2" }, { 24, "DDR3" }, { 26, "DDR4" } };
+            var firstStick = sticks[0];
+            var smbiosTypes = new Dictionary<long, string> { { 18, "DDR" }, { 19, "DDR2" }, { 24, "DDR3" }, { 26, "DDR4" }, { 27, "LPDDR" }, { 28, "LPDDR2" }, { 29, "LPDDR3" }, { 30, "LPDDR4" }, { 34, "DDR5" }, { 35, "LPDDR5" } };
+            var memoryTypes = new Dictionary<long, string> { { 20, "DDR" }, { 21, "DDR2" }, { 24, "DDR3" }, { 26, "DDR4" } };
             // The SMBIOS type code is tried first. The older MemoryType code is used only when the
             // first one is not in the table, and the two tables use different numbers for the same
             // generations.
-            if (!t.TryGetValue(Num(s0, "SMBIOSMemoryType"), out memType)) t2.TryGetValue(Num(s0, "MemoryType"), out memType);
-            long ff = Num(s0, "FormFactor");
-            if (ff == 8) formFactor = "DIMM (desktop size)";
-            else if (ff == 12) formFactor = "SO-DIMM (laptop / mini-PC size)";
-            speed = (int)Num(s0, "Speed");
+            if (!smbiosTypes.TryGetValue(Num(firstStick, "SMBIOSMemoryType"), out memType)) memoryTypes.TryGetValue(Num(firstStick, "MemoryType"), out memType);
+            long formFactorCode = Num(firstStick, "FormFactor");
+            if (formFactorCode == 8) formFactor = "DIMM (desktop size)";
+            else if (formFactorCode == 12) formFactor = "SO-DIMM (laptop / mini-PC size)";
+            speed = (int)Num(firstStick, "Speed");
         }
         // Any type starting with "LP" is counted as soldered, and then the only upgrade advice is
         // a different computer.
         bool soldered = memType != null && memType.StartsWith("LP");
 
-        long maxBytes = arrays.Sum(a => Num(a, "MaxCapacityEx"));
-        if (maxBytes == 0) maxBytes = arrays.Sum(a => Num(a, "MaxCapacity"));
+        long maxKB = arrays.Sum(a => Num(a, "MaxCapacityEx"));
+        if (maxKB == 0) maxKB = arrays.Sum(a => Num(a, "MaxCapacity"));
         // MaxCapacityEx and MaxCapacity are both in kilobytes, so dividing by 1048576 gives GB.
         // For example, 33554432 KB gives 32 GB.
-        long maxGB = (long)Math.Round(maxBytes / 1048576.0);
+        long maxGB = (long)Math.Round(maxKB / 1048576.0);
 
-        string bd = string.Join(" + ", sticks.Select(s => Math.Round(Num(s, "Capacity") / 1.073741824e9) + " GB"));
+        string stickSizes = string.Join(" + ", sticks.Select(s => Math.Round(Num(s, "Capacity") / 1.073741824e9) + " GB"));
 
         string typeLabel = string.Join(" ", new[] { memType, formFactor }.Where(x => x != null).ToArray());
         string buyTypeNote = typeLabel.Length > 0 ? typeLabel : "memory matching your current sticks";
@@ -273,7 +273,7 @@ class TOROPCCheck
         string memLabel = string.Join(", ", new[] { memType, speed > 0 ? speed + " MHz" : null, formFactor }.Where(x => x != null).ToArray());
 
         var ramRows = new List<string[]>();
-        ramRows.Add(new string[] { "Installed", installed + " GB" + (bd.Length > 0 ? " (" + bd + ")" : ""), TargetRamGB + " GB" });
+        ramRows.Add(new string[] { "Installed", installed + " GB" + (stickSizes.Length > 0 ? " (" + stickSizes + ")" : ""), TargetRamGB + " GB" });
         ramRows.Add(new string[] { "Memory slots", slots <= 0 ? "Unknown" : (slots + " total, " + freeSlots + " open"), "" });
         ramRows.Add(new string[] { "Type", Enc(memLabel), "" });
         var diskRows = new List<string[]>();
