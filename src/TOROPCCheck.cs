@@ -91,10 +91,10 @@ class TOROPCCheck
             // The pattern depends on the page's exact markup, with the multithread rating first
             // and then the single-thread rating. If the layout changes, there is no match and the
             // processor reads as unknown.
-            Match sc = Regex.Match(page, @"Multithread Rating</div>\s*<div[^>]*>(\d+)</div>\s*<div[^>]*>Single Thread Rating</div>\s*<div[^>]*>(\d+)</div>");
-            if (!sc.Success) throw new Exception("Could not read the scores from PassMark");
-            mark   = int.Parse(sc.Groups[1].Value);
-            single = int.Parse(sc.Groups[2].Value);
+            Match scores = Regex.Match(page, @"Multithread Rating</div>\s*<div[^>]*>(\d+)</div>\s*<div[^>]*>Single Thread Rating</div>\s*<div[^>]*>(\d+)</div>");
+            if (!scores.Success) throw new Exception("Could not read the scores from PassMark");
+            mark   = int.Parse(scores.Groups[1].Value);
+            single = int.Parse(scores.Groups[2].Value);
         }
         catch (Exception ex) { lookupError = ex.Message; }
 
@@ -205,11 +205,11 @@ class TOROPCCheck
                 if (phys != null)
                 {
                     model = Str(phys, "FriendlyName");
-                    long bus = Num(phys, "BusType"), mt = Num(phys, "MediaType");
+                    long bus = Num(phys, "BusType"), media = Num(phys, "MediaType");
                     // The codes from MSFT_PhysicalDisk are BusType 17 for NVMe, 11 for SATA,
                     // MediaType 3 for HDD and 4 for SSD.
                     busType   = bus == 17 ? "NVMe" : bus == 11 ? "SATA" : "Other";
-                    mediaType = mt == 3 ? "HDD" : mt == 4 ? "SSD" : "Unknown";
+                    mediaType = media == 3 ? "HDD" : media == 4 ? "SSD" : "Unknown";
                 }
             }
         }
