@@ -46,7 +46,7 @@ class TOROPCCheck
         Console.Title = "VALNETRA PC Check";
         // TLS 1.2 is forced because .NET Framework 4.5 does not turn it on by default, and without
         // it the HTTPS benchmark lookups could fail.
-        ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
+        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
         Console.WriteLine();
         Console.ForegroundColor = ConsoleColor.Cyan;
